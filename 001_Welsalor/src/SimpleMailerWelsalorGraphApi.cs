@@ -1,5 +1,5 @@
 using Welsalor.Helpers;
-using Welsalor.Helpers.WelsalorUtilsMailing;
+using static Welsalor.Helpers.WelsalorUtilsMailing;
 using Welsalor.Models;
 using System;
 using System.Linq;
