@@ -19,5 +19,18 @@ namespace JalleNex.Properties {
                 return defaultInstance;
             }
         }
+        
+        /// <summary>
+        /// The campaign server's address that credentials codes are sent to; the app's config can
+        /// override it.
+        /// </summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://localhost:5000/credentials")]
+        public string CampaignServerUrl {
+            get {
+                return ((string)(this["CampaignServerUrl"]));
+            }
+        }
     }
 }
