@@ -4,6 +4,7 @@ using System.Web;
 using System.Windows;
 using JalleNex.Data;
 using JalleNex.Data.Services;
+using ApiData = JalleNex.Data.ApiData;
 
 namespace JalleNex
 {
