@@ -102,8 +102,9 @@ namespace Welsalor
                 message.Headers.Add("Disposition-Notification-To", DispositionNotificationTo);
 
 
-            // A Message-Id header is always added, either the caller's or a new one.
-            message.Headers.Add("Message-Id", GetOrCreateMessageId(sender));
+            // The Message-Id header the new MimeMessage already has is replaced, either with the
+            // caller's id or a new one, so the message carries exactly one.
+            message.Headers.Replace("Message-Id", GetOrCreateMessageId(sender));
 
             if (Attachments != null && Attachments.Count > 0)
             {
