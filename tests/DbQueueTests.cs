@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using Welsalor;
@@ -22,44 +19,23 @@ namespace Tests
         private sealed class SqlServer : IDisposable
         {
             private readonly string records = Path.GetTempFileName();
-            private readonly Process process;
+            private readonly LocalServer server;
             public string ConnectionString { get; }
 
             public SqlServer()
             {
-                int port = FreePort();
-                ConnectionString = Connection(port);
                 string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SqlServerStub.exe");
-                process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {port} \"{records}\"")
-                {
-                    UseShellExecute = false,
-                    RedirectStandardOutput = true
-                });
-                var ready = process.StandardOutput.ReadLineAsync();
-                if (!ready.Wait(TimeSpan.FromSeconds(30)) || ready.Result == null)
-                {
-                    Dispose();
-                    throw new InvalidOperationException("SqlServerStub did not start");
-                }
+                server = new LocalServer("mono", port => $"\"{exe}\" {port} \"{records}\"");
+                ConnectionString = Connection(server.Port);
             }
 
             public List<JObject> Inserts => File.ReadAllLines(records).Select(JObject.Parse).ToList();
 
             public void Dispose()
             {
-                try { process.Kill(); process.WaitForExit(5000); } catch (InvalidOperationException) { }
-                process.Dispose();
+                server.Dispose();
                 File.Delete(records);
             }
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         private static string Connection(int port, int timeout = 10) =>
@@ -179,7 +155,7 @@ namespace Tests
         [Fact]
         public void NothingListening_BothMailersReturnFalse()
         {
-            string connection = Connection(FreePort(), 1);
+            string connection = Connection(LocalServer.FreePort(), 1);
 
             var db = new SimpleMailerDb(connection, 1) { Subject = "s", Body = "b" };
             db.AddFrom("from@example.com");
