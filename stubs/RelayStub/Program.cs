@@ -1,9 +1,12 @@
 // Stands in for the Welsalor web server the mail clients post to (the mailing relay,
-// /Handlers/Sender.ashx). It listens on http://127.0.0.1:PORT/ and appends every message it
+// /Handlers/Sender.ashx) and for the campaign server JalleNex reads its campaigns from
+// (Campaign.cs). It listens on http://127.0.0.1:PORT/ and appends every message and report it
 // accepts to RECORD_FILE, one line of form-encoded fields each. SECRET, when given, replaces the
 // signing secret the clients use, so it refuses their messages as a relay set up with another
-// secret would.
+// secret would. The campaign routes answer from CREDENTIALS_DIR (CODE.json per credentials code),
+// TEMPLATE_JSON and RECIPIENTS_JSON.
 // Usage: mono RelayStub.exe PORT RECORD_FILE [SECRET]
+//        mono RelayStub.exe PORT RECORD_FILE --campaign CREDENTIALS_DIR TEMPLATE_JSON RECIPIENTS_JSON
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -18,11 +21,18 @@ namespace RelayStub
     {
         /// <summary>
         /// Each path maps to a handler that takes the request's form and query values and
-        /// returns the JSON answer.
+        /// returns the JSON answer, or null when there is nothing at that address.
         /// </summary>
         private static readonly Dictionary<string, Func<NameValueCollection, string>> Routes = new Dictionary<string, Func<NameValueCollection, string>>(StringComparer.OrdinalIgnoreCase)
         {
             ["/Handlers/Sender.ashx"] = Sender.Handle,
+            ["/credentials"] = Campaign.Credentials,
+            ["/template"] = Campaign.Template,
+            ["/recipients"] = Campaign.Recipients,
+            ["/report/started"] = values => Campaign.Report("started", values),
+            ["/report/recipient-sent"] = values => Campaign.Report("recipient-sent", values),
+            ["/report/recipient-failed"] = values => Campaign.Report("recipient-failed", values),
+            ["/report/sent"] = values => Campaign.Report("sent", values),
         };
 
         private static string _recordFile;
@@ -30,7 +40,13 @@ namespace RelayStub
         private static void Main(string[] args)
         {
             _recordFile = args[1];
-            if (args.Length > 2)
+            if (args.Length > 5 && args[2] == "--campaign")
+            {
+                Campaign.CredentialsFolder = args[3];
+                Campaign.TemplateFile = args[4];
+                Campaign.RecipientsFile = args[5];
+            }
+            else if (args.Length > 2)
                 Sender.SigningSecret = args[2];
             var listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + args[0] + "/");
@@ -59,13 +75,13 @@ namespace RelayStub
             NameValueCollection values = HttpUtility.ParseQueryString(context.Request.Url.Query);
             values.Add(HttpUtility.ParseQueryString(body, Encoding.UTF8));
 
-            string answer;
+            string answer = null;
             if (Routes.TryGetValue(context.Request.Url.AbsolutePath, out var route))
                 answer = route(values);
-            else
+            if (answer == null)
             {
                 context.Response.StatusCode = 404;
-                answer = Result(false, "No route for " + context.Request.Url.AbsolutePath);
+                answer = Result(false, "Nothing at " + context.Request.Url.PathAndQuery);
             }
             Console.WriteLine(context.Request.HttpMethod + " " + context.Request.Url.PathAndQuery + " -> " + answer);
 
