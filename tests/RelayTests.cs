@@ -10,8 +10,8 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Two relay stand-ins (stubs/RelayStub): one with the clients' signing secret, and one set up
-    /// with another secret, which refuses every message.
+    /// Two relay stand-ins (stubs/RelayStub): one with the clients' signing secret from App.config,
+    /// and one set up with another secret, which refuses every message.
     /// </summary>
     public sealed class Relays : IDisposable
     {
@@ -21,7 +21,8 @@ namespace Tests
         public Relays()
         {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RelayStub.exe");
-            Relay = new LocalServer("mono", port => $"\"{exe}\" {port} \"{Records}\"");
+            string secret = System.Configuration.ConfigurationManager.AppSettings["WelsalorSigningSecret"];
+            Relay = new LocalServer("mono", port => $"\"{exe}\" {port} \"{Records}\" {secret}");
             OtherSecret = new LocalServer("mono", port => $"\"{exe}\" {port} \"{Records}\" another-secret");
         }
 
@@ -72,7 +73,7 @@ namespace Tests
         private static SimpleMailerWelsalorGraphApi GraphApi(string url, string subject)
         {
             var mailer = new SimpleMailerWelsalorGraphApi(url, "tenant-1", "client-1", "secret+&=1", false) { Subject = subject, Body = "<p>Graph</p>" };
-            mailer.AddFrom("from@example.test");
+            mailer.AddFrom("from@example.test", "From Name");
             mailer.AddRecipient("a@example.test");
             mailer.AddRecipient("b@example.test");
             return mailer;
@@ -86,7 +87,7 @@ namespace Tests
             mailer.ApiBaseUrl = url;
             mailer.Subject = subject;
             mailer.Body = "<p>Legacy</p>";
-            mailer.AddSender("from@example.test");
+            mailer.AddSender("from@example.test", "From Name");
             mailer.AddRecipient("a@example.test");
             mailer.AddRecipient("b@example.test");
             mailer.AddCopyRecipient("cc@example.test");
@@ -124,7 +125,7 @@ namespace Tests
 
             Assert.True(mailer.Send(), mailer.lastException?.Message);
 
-            AssertFields(_relays.Received(mailer.Subject), "action=AddEmailToQueue|Sender=from@example.test|Recipient=a@example.test;b@example.test|Cc=cc@example.test"
+            AssertFields(_relays.Received(mailer.Subject), "action=AddEmailToQueue|Sender=\"From Name\" <from@example.test>|Recipient=a@example.test;b@example.test|Cc=cc@example.test"
                 + "|Bcc=bcc@example.test|ReplyTo=reply@example.test|Body=<p>Legacy</p>|ApplicationId=3|ReturnReceiptTo=|DispositionNotificationTo=notify@example.test");
         }
 

@@ -536,7 +536,7 @@ namespace Welsalor
                 // The server must rebuild this exact string to check the signature; it uses the
                 // same field order and ";" separators, ends with the shared secret, and leaves out
                 // ReplyTo even though it is sent.
-                var sourceHash = Message.From.ToString() + ";" + to + ";" + Subject + ";" + Body + ";" + ApplicationId.ToString() + ";" + cc + ";" + bcc + ";" + (string.IsNullOrEmpty(ReturnReceiptTo) ? "" : ReturnReceiptTo) + ";" + (string.IsNullOrEmpty(DispositionNotificationTo) ? "" : DispositionNotificationTo) + ";YOUR_SIGNING_SECRET";
+                var sourceHash = Message.From.ToString() + ";" + to + ";" + Subject + ";" + Body + ";" + ApplicationId.ToString() + ";" + cc + ";" + bcc + ";" + (string.IsNullOrEmpty(ReturnReceiptTo) ? "" : ReturnReceiptTo) + ";" + (string.IsNullOrEmpty(DispositionNotificationTo) ? "" : DispositionNotificationTo) + ";" + ConfigurationManager.AppSettings["WelsalorSigningSecret"];
                 // The value is the SHA-512 hash as 128 lowercase hex characters.
                 data["sign"] = HttpUtility.UrlEncode(SimpleMailer.ComputeSha512Hash(sourceHash));
                 byte[] response = null;
@@ -615,8 +615,8 @@ namespace Welsalor
                 var data = new System.Collections.Specialized.NameValueCollection();
                 data["action"] = "SendEmailGraphApi";
                 Message.From.ToString();
-                // Only the bare address is sent here, while the signature below hashes the full
-                // From.ToString(), which can include the display name.
+                // Only the bare address is sent here, and the signature below hashes that same
+                // bare address.
                 data["Sender"] = HttpUtility.UrlEncode(Message.From.Address);
                 data["Recipient"] = HttpUtility.UrlEncode(to);
                 data["Subject"] = HttpUtility.UrlEncode(Subject);
@@ -637,7 +637,7 @@ namespace Welsalor
                 }
 
                 // This signature leaves out cc, bcc and ReplyTo, so they are not covered by it.
-                var sourceHash = Message.From.ToString() + ";" + to + ";" + Subject + ";" + Body + ";" + GraphTenantId + ";" + GraphClientId + ";" + GraphClientSecret + ";YOUR_SIGNING_SECRET";
+                var sourceHash = Message.From.Address + ";" + to + ";" + Subject + ";" + Body + ";" + GraphTenantId + ";" + GraphClientId + ";" + GraphClientSecret + ";" + ConfigurationManager.AppSettings["WelsalorSigningSecret"];
                 data["sign"] = HttpUtility.UrlEncode(SimpleMailer.ComputeSha512Hash(sourceHash));
                 byte[] response = null;
                 try

@@ -2,6 +2,7 @@ using Welsalor.Helpers;
 using static Welsalor.Helpers.WelsalorUtilsMailing;
 using Welsalor.Models;
 using System;
+using System.Configuration;
 using System.Linq;
 using System.Text;
 using System.Web;
@@ -75,7 +76,7 @@ namespace Welsalor
                     // The signature uses the raw, unencoded values joined by ";" in this exact
                     // order with the secret last; the order and content must match the server's
                     // check, or it will refuse the request.
-                    string data = sender.ToMailAddress().ToString() + ";" + To + ";" + Subject + ";" + Body + ";" + ApplicationId.ToString() + ";" + CC + ";" + BCC + ";" + (string.IsNullOrEmpty(ReturnReceiptTo) ? "" : ReturnReceiptTo) + ";" + (string.IsNullOrEmpty(DispositionNotificationTo) ? "" : DispositionNotificationTo) + ";YOUR_SIGNING_SECRET";
+                    string data = sender.ToMailAddress().ToString() + ";" + To + ";" + Subject + ";" + Body + ";" + ApplicationId.ToString() + ";" + CC + ";" + BCC + ";" + (string.IsNullOrEmpty(ReturnReceiptTo) ? "" : ReturnReceiptTo) + ";" + (string.IsNullOrEmpty(DispositionNotificationTo) ? "" : DispositionNotificationTo) + ";" + ConfigurationManager.AppSettings["WelsalorSigningSecret"];
 
                     values["sign"] = HttpUtility.UrlEncode(CryptoUtils.ComputeSha512Hash(data));
 

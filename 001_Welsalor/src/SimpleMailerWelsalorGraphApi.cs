@@ -2,6 +2,7 @@ using Welsalor.Helpers;
 using static Welsalor.Helpers.WelsalorUtilsMailing;
 using Welsalor.Models;
 using System;
+using System.Configuration;
 using System.Linq;
 using System.Text;
 using System.Web;
@@ -69,8 +70,8 @@ namespace Welsalor
                 {
                     var values = new System.Collections.Specialized.NameValueCollection();
                     values["action"] = "SendEmailGraphApi";
-                    // Only the bare e-mail goes into the Sender field, but the signature below
-                    // uses the full formatted address, so the server must sign that same form.
+                    // Only the bare e-mail goes into the Sender field, and the signature below
+                    // uses that same bare e-mail, so the server can rebuild it from the fields.
                     values["Sender"] = HttpUtility.UrlEncode(sender.Email);
                     values["Recipient"] = HttpUtility.UrlEncode(To);
                     values["Subject"] = HttpUtility.UrlEncode(Subject);
@@ -82,7 +83,7 @@ namespace Welsalor
 
                     // The fields are signed in this exact order with the secret last;
                     // SaveToSentItems is left out of the signature.
-                    string data = sender.ToMailAddress().ToString() + ";" + To + ";" + Subject + ";" + Body + ";" + GraphTenantId + ";" + GraphClientId + ";" + GraphClientSecret + ";YOUR_SIGNING_SECRET";
+                    string data = sender.Email + ";" + To + ";" + Subject + ";" + Body + ";" + GraphTenantId + ";" + GraphClientId + ";" + GraphClientSecret + ";" + ConfigurationManager.AppSettings["WelsalorSigningSecret"];
 
                     values["sign"] = HttpUtility.UrlEncode(CryptoUtils.ComputeSha512Hash(data));
 

@@ -1,9 +1,10 @@
 // Stands in for the Welsalor web server the mail clients post to (the mailing relay,
 // /Handlers/Sender.ashx) and for the campaign server JalleNex reads its campaigns from
 // (Campaign.cs). It listens on http://127.0.0.1:PORT/ and appends every message and report it
-// accepts to RECORD_FILE, one line of form-encoded fields each. SECRET, when given, replaces the
-// signing secret the clients use, so it refuses their messages as a relay set up with another
-// secret would. The campaign routes answer from CREDENTIALS_DIR (CODE.json per credentials code),
+// accepts to RECORD_FILE, one line of form-encoded fields each. It checks signatures with SECRET,
+// or else with the WelsalorSigningSecret of JalleNex's App.config; clients whose own setting differs
+// are refused, as a relay set up with another secret would. The campaign routes answer from
+// CREDENTIALS_DIR (CODE.json per credentials code),
 // TEMPLATE_JSON and RECIPIENTS_JSON.
 // Usage: mono RelayStub.exe PORT RECORD_FILE [SECRET]
 //        mono RelayStub.exe PORT RECORD_FILE --campaign CREDENTIALS_DIR TEMPLATE_JSON RECIPIENTS_JSON
