@@ -8,12 +8,12 @@ using System.Threading;
 namespace Tests
 {
     /// <summary>
-    /// A server process on a free loopback port, ready once the port takes connections; Dispose
-    /// kills it.
+    /// A server process on a free loopback port (or the one given), ready once the port takes
+    /// connections; Dispose kills it.
     /// </summary>
     public sealed class LocalServer : IDisposable
     {
-        public int Port { get; } = FreePort();
+        public int Port { get; }
         private readonly Process _process;
         private readonly StringBuilder _output = new StringBuilder();
 
@@ -26,8 +26,9 @@ namespace Tests
             return port;
         }
 
-        public LocalServer(string fileName, Func<int, string> arguments)
+        public LocalServer(string fileName, Func<int, string> arguments, int? port = null)
         {
+            Port = port ?? FreePort();
             _process = new Process { StartInfo = new ProcessStartInfo(fileName, arguments(Port)) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true } };
             _process.OutputDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); };
             _process.ErrorDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); };

@@ -161,6 +161,23 @@ namespace Tests
         }
 
         [Fact]
+        public void SimpleMailerSmtp_Port587WithoutStartTls_FailsBeforeTheLogin()
+        {
+            string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "smtp_server.py");
+            string dir = Path.Combine(_servers.Root, "submission");
+            using (new LocalServer("/usr/bin/python3", port => $"\"{script}\" {port} \"{dir}\" user pass", 587))
+            {
+                var mailer = new SimpleMailerSmtp("127.0.0.1", 587, null, "user", "pass") { Subject = "s", Body = "b" };
+                mailer.AddFrom("from@example.test");
+                mailer.AddRecipient("to@example.test");
+
+                Assert.False(mailer.Send());
+                Assert.IsType<NotSupportedException>(mailer.LastException);
+                Assert.False(File.Exists(Path.Combine(dir, "logins")));
+            }
+        }
+
+        [Fact]
         public void SimpleMailer_SmtpMode_DeliversThroughSystemNetMail()
         {
             string file = Path.Combine(_servers.Root, "report.txt");

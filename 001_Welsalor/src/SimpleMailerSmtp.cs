@@ -166,12 +166,12 @@ namespace Welsalor
                     {
                         sec = EnableSsl.Value;
                     }
-                    // Port 587 always uses Auto, so MailKit upgrades with STARTTLS when the server
-                    // offers it; for other ports, EnableSsl decides implicit TLS and defaults to
-                    // on.
+                    // Port 587 upgrades with STARTTLS and fails when the server does not offer
+                    // it, unless EnableSsl is false, which upgrades only when offered; for other
+                    // ports, EnableSsl decides implicit TLS and defaults to on.
                     if (porti == 587)
                     {
-                        client.Connect(Server, porti, SecureSocketOptions.Auto);
+                        client.Connect(Server, porti, sec ? SecureSocketOptions.StartTls : SecureSocketOptions.StartTlsWhenAvailable);
                     }
                     else
                     {
