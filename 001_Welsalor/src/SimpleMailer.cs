@@ -714,11 +714,11 @@ namespace Welsalor
             if (HttpContext.Current != null)
             {
                 // X-Forwarded-For is supplied by the client or a proxy and may list several
-                // addresses separated by commas.
+                // addresses separated by commas; it is HTML-encoded, as the body is HTML.
                 string ip = HttpContext.Current.Request.ServerVariables["HTTP_X_FORWARDED_FOR"];
                 if (string.IsNullOrEmpty(ip)) ip = HttpContext.Current.Request.ServerVariables["REMOTE_ADDR"];
                 // Outside a web request the [ip] placeholder stays in the body unreplaced.
-                SetField("ip", ip);
+                SetField("ip", HttpUtility.HtmlEncode(ip));
             }
         }
 
