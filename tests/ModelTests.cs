@@ -114,6 +114,10 @@ namespace Tests
             Assert.StartsWith("application/pdf", attachment.ContentType);
             Assert.Equal(content, attachment.ContentBytes);
             Assert.Equal(5, attachment.Size);
+            // The source message's attachment can still be read in full.
+            var again = new MemoryStream();
+            mail.Attachments[0].ContentStream.CopyTo(again);
+            Assert.Equal(content, again.ToArray());
 
             Assert.Null(WelsalorEmailMessage.CreateFromMailMessage(null));
         }

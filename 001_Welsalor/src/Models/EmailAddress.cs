@@ -954,13 +954,13 @@ namespace Welsalor.Models
                         {
                             using (var ms = new System.IO.MemoryStream())
                             {
-                                // Disposing here closes the attachment's own stream, so the source
-                                // attachment cannot be read again. Copying starts at the stream's
-                                // current position.
-                                using (System.IO.Stream sourceStream = attachment.ContentStream)
-                                {
-                                    sourceStream.CopyTo(ms);
-                                }
+                                // The attachment's own stream stays open and, where it can seek,
+                                // goes back to where copying started, so the source attachment can
+                                // still be sent or read. Copying starts at its current position.
+                                System.IO.Stream sourceStream = attachment.ContentStream;
+                                long start = sourceStream.CanSeek ? sourceStream.Position : 0;
+                                sourceStream.CopyTo(ms);
+                                if (sourceStream.CanSeek) sourceStream.Position = start;
                                 graphAtt.ContentBytes = ms.ToArray();
                             }
                         }
