@@ -21,6 +21,12 @@ namespace Tests
 
             var noLifetime = new OAuthToken { AccessToken = "t", IssuedUtc = DateTime.UtcNow };
             Assert.True(noLifetime.IsStale);
+
+            // A service account's answer gives the expiry as a time instead of a lifetime.
+            var expiry = DateTime.UtcNow.AddHours(1).ToString("yyyy-MM-ddTHH:mm:ssZ");
+            var serviceAccount = Newtonsoft.Json.JsonConvert.DeserializeObject<OAuthToken>("{\"accessToken\":\"t\",\"expireTime\":\"" + expiry + "\"}");
+            Assert.InRange(serviceAccount.ExpiresInSeconds.Value, 3590, 3600);
+            Assert.False(serviceAccount.IsStale);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using System;
+using System.Globalization;
 
 namespace Welsalor.Models
 {
@@ -78,10 +79,18 @@ namespace Welsalor.Models
 
 		/// <summary>
 		/// Custom JSON deserialization setter for the access token expiration time. This
-		/// field seems to be only used against service accounts.
+		/// field seems to be only used against service accounts. The time, e.g.
+		/// "2026-12-19T15:00:00Z", becomes a lifetime from now.
 		/// </summary>
 		[JsonProperty("expireTime")]
-		private string ImpersonatedAccessTokenExpireTime { get; set; }
+		private string ImpersonatedAccessTokenExpireTime
+		{
+			set
+			{
+				IssuedUtc = DateTime.UtcNow;
+				ExpiresInSeconds = (long)(DateTime.Parse(value, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal) - IssuedUtc).TotalSeconds;
+			}
+		}
 
 		/// <summary>
 		/// Refresh token lifetime in seconds after they are issued.
