@@ -45,6 +45,12 @@ namespace Tests
             Assert.StartsWith("<html><p>x</p>" + stamp, html.Body);
             Assert.EndsWith("</small></p></html>", html.Body);
 
+            // A body with no subject, as a template without a subject node leaves it.
+            var noSubject = new SimpleMailerSmtp("localhost", 25, false) { Body = "<html></html>" };
+            noSubject.AddDateTimeStamp();
+            Assert.StartsWith("<html>" + stamp, noSubject.Body);
+            Assert.Null(noSubject.Subject);
+
             var plain = new SimpleMailer { Body = "plain text" };
             plain.AddDateTimeStamp();
             Assert.Equal("plain text", plain.Body);

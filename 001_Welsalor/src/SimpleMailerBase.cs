@@ -278,12 +278,12 @@ namespace Welsalor
 
         /// <summary>
         /// Replaces every occurrence of the bracketed name, e.g. field "name" turns "[name]" into
-        /// the value. Body and Subject must already be set, or Replace on null throws.
+        /// the value. A Body or Subject that was never set stays null.
         /// </summary>
         public void SetField(string field, string value)
         {
-            this.Body = this.Body.Replace("[" + field + "]", value);
-            this.Subject = this.Subject.Replace("[" + field + "]", value);
+            this.Body = this.Body?.Replace("[" + field + "]", value);
+            this.Subject = this.Subject?.Replace("[" + field + "]", value);
         }
 
         /// <summary>
