@@ -370,7 +370,7 @@ namespace Welsalor
                     Message.Headers.Add("Disposition-Notification-To", DispositionNotificationTo);
                 }
 
-                var smtp = new SmtpClient(Server) { DeliveryMethod = DeliveryMethod };
+                using var smtp = new SmtpClient(Server) { DeliveryMethod = DeliveryMethod };
 
                 if (DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
                 {
@@ -464,8 +464,9 @@ namespace Welsalor
                         }
                     }
                 }
-                catch 
+                catch (Exception ex)
                 {
+                    this.lastException = ex;
                     return false;
                 }
 

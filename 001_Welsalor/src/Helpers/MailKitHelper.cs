@@ -124,9 +124,8 @@ namespace Welsalor.Helpers
             var inline = message.BodyParts.OfType<MimePart>();
             foreach (var part in inline)
             {
-                // The disposition comparison is exact and case-sensitive, so a disposition value
-                // of "INLINE" is not matched.
-                if (!string.IsNullOrEmpty(part.ContentId) && part.ContentDisposition?.Disposition == "inline")
+                // The disposition comparison ignores case, so "INLINE" matches as well.
+                if (!string.IsNullOrEmpty(part.ContentId) && string.Equals(part.ContentDisposition?.Disposition, "inline", StringComparison.OrdinalIgnoreCase))
                 {
                     var attachment = part;
                     var rspoAttach = new WelsalorEmailMessageAttachment()
