@@ -136,19 +136,21 @@ namespace JalleNex.WpfComponents
 		}
 
 		/// <summary>
-		/// Blocks the UI thread until the whole response body has been read.
+		/// Blocks the UI thread until the whole response body has been read. An error status is
+		/// shown like any other failure and gives null.
 		/// </summary>
 		private string GetHtmlFromUlr(string url)
 		{
 			if (String.IsNullOrWhiteSpace(url)) { return null; }
 			try
 			{
-				var cl = new HttpClient();
+				using var cl = new HttpClient();
 				Task<HttpResponseMessage> response = cl.GetAsync(url);
 
 				response.Wait();
 
-				return response.Result.Content.ReadAsStringAsync().Result;
+				using var result = response.Result.EnsureSuccessStatusCode();
+				return result.Content.ReadAsStringAsync().Result;
 			}
 			catch (Exception e)
 			{
