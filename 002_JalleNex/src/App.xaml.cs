@@ -154,6 +154,7 @@ namespace JalleNex
                     AppGlobals.RecipientsUrl = "";
                     MessageBox.Show("Program nenalezl v požadavku správnou verzi protokolu/API a bude ukončen. " + version, "Nesprávná verze api", MessageBoxButton.OK, MessageBoxImage.Error);
                     System.Windows.Application.Current.Shutdown();
+                    return;
                 }
 
                 if (string.IsNullOrWhiteSpace(credentialsCode) == false)

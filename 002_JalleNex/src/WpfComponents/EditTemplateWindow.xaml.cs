@@ -127,7 +127,7 @@ namespace JalleNex.WpfComponents
             {
                 WysiwygBrowser.EvaluateScriptAsync("getEditorContent()").ContinueWith(t =>
                 {
-                    if (t.Result.Success && t.Result.Result != null)
+                    if (t.Status == System.Threading.Tasks.TaskStatus.RanToCompletion && t.Result.Success && t.Result.Result != null)
                     {
                         Dispatcher.BeginInvoke(new Action(() => 
                         {

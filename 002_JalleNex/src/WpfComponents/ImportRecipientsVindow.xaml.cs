@@ -302,8 +302,8 @@ namespace JalleNex.WpfComponents
 
             try
             {
-                var package = new ExcelPackage();
-                using (var stream = new FileStream(SelectedExcelFile, FileMode.Open))
+                using var package = new ExcelPackage();
+                using (var stream = new FileStream(SelectedExcelFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     package.Load(stream);
 
