@@ -142,7 +142,7 @@ namespace JalleNex
 
         private void BtnImportRecipients_OnClick(object sender, RoutedEventArgs e)
         {
-            new ImportRecipientsVindow { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner }.ShowDialog();
+            new ImportRecipientsWindow { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner }.ShowDialog();
         }
 
         private void BtnImportTemplate_OnClick(object sender, RoutedEventArgs e)

@@ -67,9 +67,9 @@ namespace JalleNex.WpfComponents
             
 
             // Closes the preview first, then its owner, which is expected to be the
-            // ImportRecipientsVindow that opened it in CheckImport.
+            // ImportRecipientsWindow that opened it in CheckImport.
             this.Close();
-            (this.Owner as ImportRecipientsVindow).Close();
+            (this.Owner as ImportRecipientsWindow).Close();
         }
     }
 }

@@ -14,15 +14,15 @@ using OfficeOpenXml;
 namespace JalleNex.WpfComponents
 {
     /// <summary>
-    /// Interakční logika pro ImportRecipientsVindow.xaml
+    /// Interakční logika pro ImportRecipientsWindow.xaml
     /// </summary>
-    public partial class ImportRecipientsVindow : Window
+    public partial class ImportRecipientsWindow : Window
     {
         /// <summary>
         /// Both input grids sit in row 2, so exactly one of them must be visible. The defaults are
         /// Add mode and clipboard import.
         /// </summary>
-        public ImportRecipientsVindow()
+        public ImportRecipientsWindow()
         {
             InitializeComponent();
             this.CbImportMode.Items.Add(new ImportModeCbItem(ImportMode.Add));
