@@ -248,7 +248,7 @@ namespace JalleNex.WpfComponents
         /// <summary>
         /// Only the first dropped file is used.
         /// </summary>
-        private void PanellExcel_OnDrop(object sender, DragEventArgs e)
+        private void PanelExcel_OnDrop(object sender, DragEventArgs e)
         {
             if (e.Data.GetDataPresent(DataFormats.FileDrop, true))
             {

@@ -57,7 +57,7 @@ namespace JalleNex.WpfComponents
 			// loaded earlier.
 			if (_selectedImportType == ImportType.Url)
 			{
-				_selectedHtml = GetHtmlFromUlr(this.TboUrlAddress.Text.Trim());
+				_selectedHtml = GetHtmlFromUrl(this.TboUrlAddress.Text.Trim());
 			}
 
 			if (String.IsNullOrWhiteSpace(_selectedHtml))
@@ -79,7 +79,7 @@ namespace JalleNex.WpfComponents
 
 			this.Close();
 		}
-		private void BtnSelectExcel_OnClick(object sender, RoutedEventArgs e)
+		private void BtnSelectFile_OnClick(object sender, RoutedEventArgs e)
 		{
 			var openFileDialog = new OpenFileDialog();
 			openFileDialog.FileName = "Imported HTML template";
@@ -94,7 +94,7 @@ namespace JalleNex.WpfComponents
 			}
 		}
 
-		private void ImagePanel_OnDrop(object sender, DragEventArgs e)
+		private void BtnSelectFile_OnDrop(object sender, DragEventArgs e)
 		{
 			if (e.Data.GetDataPresent(DataFormats.FileDrop, true))
 			{
@@ -139,13 +139,13 @@ namespace JalleNex.WpfComponents
 		/// Blocks the UI thread until the whole response body has been read. An error status is
 		/// shown like any other failure and gives null.
 		/// </summary>
-		private string GetHtmlFromUlr(string url)
+		private string GetHtmlFromUrl(string url)
 		{
 			if (String.IsNullOrWhiteSpace(url)) { return null; }
 			try
 			{
-				using var cl = new HttpClient();
-				Task<HttpResponseMessage> response = cl.GetAsync(url);
+				using var client = new HttpClient();
+				Task<HttpResponseMessage> response = client.GetAsync(url);
 
 				response.Wait();
 

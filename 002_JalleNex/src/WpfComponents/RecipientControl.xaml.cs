@@ -77,7 +77,7 @@ public partial class RecipientControl : UserControl
                 WasSent = true;
                 LblEmoji.Content = "✔️";
                 LblEmoji.ToolTip = "Odesláno";
-                MImain.IsEnabled = false;
+                MiRemoveRecipient.IsEnabled = false;
             }
         }
         catch (Exception e)
