@@ -92,7 +92,7 @@ namespace Welsalor
             {
                 ServerLogin = smtpLogin,
                 ServerPassword = smtpPassword,
-                Port = port != null && port > 0 ? (int?)port : null,
+                Port = port != null && port > 0 ? port : null,
                 EnableSsl = enableSsl,
                 Mode = MODE.SMTP,
             };
@@ -251,11 +251,11 @@ namespace Welsalor
                 {
                     // The leading "//" searches the whole document, so the first matching node
                     // anywhere is used; a missing node leaves the current text unchanged.
-                    var node1 = xmlDocument.DocumentElement.SelectSingleNode("//mailer/template/subject");
-                    if (node1 != null) Subject = node1.InnerText;
+                    var subjectNode = xmlDocument.DocumentElement.SelectSingleNode("//mailer/template/subject");
+                    if (subjectNode != null) Subject = subjectNode.InnerText;
 
-                    var node2 = xmlDocument.DocumentElement.SelectSingleNode("//mailer/template/body");
-                    if (node2 != null) Body = node2.InnerText;
+                    var bodyNode = xmlDocument.DocumentElement.SelectSingleNode("//mailer/template/body");
+                    if (bodyNode != null) Body = bodyNode.InnerText;
                 }
 
                 return true;
@@ -284,11 +284,11 @@ namespace Welsalor
 
                 if (xmlDocument.DocumentElement != null)
                 {
-                    var node1 = xmlDocument.DocumentElement.SelectSingleNode("//mailer/template/subject");
-                    if (node1 != null) Subject = node1.InnerText;
+                    var subjectNode = xmlDocument.DocumentElement.SelectSingleNode("//mailer/template/subject");
+                    if (subjectNode != null) Subject = subjectNode.InnerText;
 
-                    var node2 = xmlDocument.DocumentElement.SelectSingleNode("//mailer/template/body");
-                    if (node2 != null) Body = node2.InnerText;
+                    var bodyNode = xmlDocument.DocumentElement.SelectSingleNode("//mailer/template/body");
+                    if (bodyNode != null) Body = bodyNode.InnerText;
                 }
 
                 return true;
@@ -522,7 +522,6 @@ namespace Welsalor
             {
                 var data = new NameValueCollection();
                 data["action"] = "AddEmailToQueue";
-                Message.From.ToString();
                 data["Sender"] = HttpUtility.UrlEncode(Message.From.ToString());
                 data["Recipient"] = HttpUtility.UrlEncode(to);
                 data["Subject"] = HttpUtility.UrlEncode(Subject);
@@ -563,10 +562,11 @@ namespace Welsalor
                 {
                     // vrátí
                     // { "Success": true, "Message": "Success" }
-                    var out2 = this.DeserializeToObject<ServerResponse>(Encoding.UTF8.GetString(response));
+                    var serverResponse = this.DeserializeToObject<ServerResponse>(Encoding.UTF8.GetString(response));
                     // DeserializeToObject returns null when it cannot parse the response, so
-                    // out2.Success throws here and the catch below records that as lastException.
-                    if (out2.Success)
+                    // serverResponse.Success throws here and the catch below records that as
+                    // lastException.
+                    if (serverResponse.Success)
                     {
                         return true;
                     }
@@ -615,7 +615,6 @@ namespace Welsalor
             {
                 var data = new System.Collections.Specialized.NameValueCollection();
                 data["action"] = "SendEmailGraphApi";
-                Message.From.ToString();
                 // Only the bare address is sent here, and the signature below hashes that same
                 // bare address.
                 data["Sender"] = HttpUtility.UrlEncode(Message.From.Address);
@@ -661,14 +660,14 @@ namespace Welsalor
                 {
                     // vrátí
                     // { "Success": true, "Message": "Success" }
-                    var out2 = this.DeserializeToObject<ServerResponse>(Encoding.UTF8.GetString(response));
-                    if (out2.Success)
+                    var serverResponse = this.DeserializeToObject<ServerResponse>(Encoding.UTF8.GetString(response));
+                    if (serverResponse.Success)
                     {
                         return true;
                     }
                     else
                     {
-                        this.lastException = new Exception("Server vrátil response, ale success = false " + out2.Message);
+                        this.lastException = new Exception("Server vrátil response, ale success = false " + serverResponse.Message);
                         return false;
                     }
                 }
