@@ -156,26 +156,26 @@ namespace Welsalor
                 {
                     // With no port set, 0 is passed to Connect, which lets MailKit pick the
                     // default port for the chosen security.
-                    int porti = 0;
+                    int port = 0;
                     if (Port.HasValue)
                     {
-                        porti = Port.Value;
+                        port = Port.Value;
                     }
-                    bool sec = true;
+                    bool useSsl = true;
                     if (EnableSsl.HasValue)
                     {
-                        sec = EnableSsl.Value;
+                        useSsl = EnableSsl.Value;
                     }
                     // Port 587 upgrades with STARTTLS and fails when the server does not offer
                     // it, unless EnableSsl is false, which upgrades only when offered; for other
                     // ports, EnableSsl decides implicit TLS and defaults to on.
-                    if (porti == 587)
+                    if (port == 587)
                     {
-                        client.Connect(Server, porti, sec ? SecureSocketOptions.StartTls : SecureSocketOptions.StartTlsWhenAvailable);
+                        client.Connect(Server, port, useSsl ? SecureSocketOptions.StartTls : SecureSocketOptions.StartTlsWhenAvailable);
                     }
                     else
                     {
-                        client.Connect(Server, porti, sec);
+                        client.Connect(Server, port, useSsl);
                     }
                     // Login is skipped unless both login and password are given.
                     if (!string.IsNullOrEmpty(this.SmtpLogin) && !string.IsNullOrEmpty(this.SmtpPassword))
