@@ -22,7 +22,7 @@ namespace Welsalor.Helpers
         {
             // The HTML body wins over plain text when both exist; isHtml reports which one was
             // chosen.
-            var bodyHtml = GetBody(message, out bool isHtml);
+            var body = GetBody(message, out bool isHtml);
            
 
             return new WelsalorEmailMessage
@@ -34,7 +34,7 @@ namespace Welsalor.Helpers
                 CcAddresses = GetWelsalorAddress(message.Cc),
                 Priority = GetPriority(message.Priority),
                 BccAddresses = GetWelsalorAddress(message.Bcc),
-                Body = bodyHtml,
+                Body = body,
                 ExternalId = message.MessageId,
                 IsHtml = isHtml,
                 ConversationId = string.Empty,
@@ -53,7 +53,7 @@ namespace Welsalor.Helpers
         /// </summary>
         public static WelsalorEmailMessageHeader CreateWelsalorEmailMessageHeader(MailKit.Envelope message)
         {
-            var x = new WelsalorEmailMessageHeader
+            return new WelsalorEmailMessageHeader
             {
                 SenderAddress = GetWelsalorAddress(message.Sender).FirstOrDefault(),
                 FromAddress = GetWelsalorAddress(message.From).FirstOrDefault(),
@@ -62,7 +62,6 @@ namespace Welsalor.Helpers
                 BccAddresses = GetWelsalorAddress(message.Bcc),
                 ReplyToAddresses = GetWelsalorAddress(message.ReplyTo),
             };
-            return x;
         }
 
         /// <summary>
@@ -86,7 +85,7 @@ namespace Welsalor.Helpers
                 if (m != null && m is MimePart)
                 {
                     var attachment = (MimePart)m;
-                    var rspoAttach = new WelsalorEmailMessageAttachment()
+                    var messageAttachment = new WelsalorEmailMessageAttachment()
                     {
                         Name = attachment.FileName,
                         ContentType = attachment.ContentType?.MimeType ?? "",
@@ -102,18 +101,17 @@ namespace Welsalor.Helpers
                         // DecodeTo undoes the transfer encoding, so ContentBytes holds the raw
                         // file and not base64 text.
                         attachment.Content.DecodeTo(ms);
-                        var fileBytes = ms.ToArray();
-                        rspoAttach.ContentBytes = fileBytes;
+                        messageAttachment.ContentBytes = ms.ToArray();
                     }
 
                     // The Content-Disposition size parameter is optional and often absent; in that
                     // case the decoded length is used, for example 0 becomes 2048 for a 2048-byte
                     // file.
-                    if (rspoAttach.Size == 0 && rspoAttach.ContentBytes != null)
+                    if (messageAttachment.Size == 0 && messageAttachment.ContentBytes != null)
                     {
-                        rspoAttach.Size = rspoAttach.ContentBytes.Length;
+                        messageAttachment.Size = messageAttachment.ContentBytes.Length;
                     }
-                    attachments.Add(rspoAttach);
+                    attachments.Add(messageAttachment);
 
                 }
             }
@@ -127,14 +125,13 @@ namespace Welsalor.Helpers
                 // The disposition comparison ignores case, so "INLINE" matches as well.
                 if (!string.IsNullOrEmpty(part.ContentId) && string.Equals(part.ContentDisposition?.Disposition, "inline", StringComparison.OrdinalIgnoreCase))
                 {
-                    var attachment = part;
-                    var rspoAttach = new WelsalorEmailMessageAttachment()
+                    var messageAttachment = new WelsalorEmailMessageAttachment()
                     {
-                        Name = attachment.FileName,
-                        ContentType = attachment.ContentType?.MimeType ?? "",
-                        ExternalId = attachment.ContentId ?? "",
+                        Name = part.FileName,
+                        ContentType = part.ContentType?.MimeType ?? "",
+                        ExternalId = part.ContentId ?? "",
                         IsInline = true,
-                        Size = attachment.ContentDisposition?.Size ?? 0,
+                        Size = part.ContentDisposition?.Size ?? 0,
                         ContentBytes = null,
                         ContentId = part.ContentId ?? "",
                       
@@ -142,16 +139,15 @@ namespace Welsalor.Helpers
 
                     using (var ms = new MemoryStream())
                     {
-                        attachment.Content.DecodeTo(ms);
-                        var fileBytes = ms.ToArray();
-                        rspoAttach.ContentBytes = fileBytes;
+                        part.Content.DecodeTo(ms);
+                        messageAttachment.ContentBytes = ms.ToArray();
                     }
 
-                    if (rspoAttach.Size == 0 && rspoAttach.ContentBytes != null)
+                    if (messageAttachment.Size == 0 && messageAttachment.ContentBytes != null)
                     {
-                        rspoAttach.Size = rspoAttach.ContentBytes.Length;
+                        messageAttachment.Size = messageAttachment.ContentBytes.Length;
                     }
-                    attachments.Add(rspoAttach);
+                    attachments.Add(messageAttachment);
                 }
             }
             return attachments;
@@ -236,20 +232,20 @@ namespace Welsalor.Helpers
                 return null;
             }
 
-            var l = new List<WelsalorEmailAddress>();
+            var result = new List<WelsalorEmailAddress>();
             foreach (var addr in address)
             {
                 if (addr != null)
                 {
-                    var fromAddress = GetWelsalorAddress(addr);
-                    if (fromAddress != null)
+                    var welsalorAddress = GetWelsalorAddress(addr);
+                    if (welsalorAddress != null)
                     {
-                        l.Add(fromAddress);
+                        result.Add(welsalorAddress);
                     }
                 }
             }
 
-            return l;
+            return result;
         }
 
         /// <summary>
@@ -293,7 +289,7 @@ namespace Welsalor.Helpers
             var message = new MimeMessage();
             if (msg.FromAddress is not null)
             {
-                message.From.Add((InternetAddress)GetMailboxAddress(msg.FromAddress));
+                message.From.Add(GetMailboxAddress(msg.FromAddress));
             }
 
 
@@ -307,7 +303,7 @@ namespace Welsalor.Helpers
             {
                 foreach (var to in msg.ToAddresses)
                 {
-                    message.To.Add((InternetAddress)GetMailboxAddress(to));
+                    message.To.Add(GetMailboxAddress(to));
                 }
             }
 
@@ -315,7 +311,7 @@ namespace Welsalor.Helpers
             {
                 foreach (var cc in msg.CcAddresses)
                 {
-                    message.Cc.Add((InternetAddress)GetMailboxAddress(cc));
+                    message.Cc.Add(GetMailboxAddress(cc));
                 }
             }
 
@@ -323,7 +319,7 @@ namespace Welsalor.Helpers
             {
                 foreach (var bcc in msg.BccAddresses)
                 {
-                    message.Bcc.Add((InternetAddress)GetMailboxAddress(bcc));
+                    message.Bcc.Add(GetMailboxAddress(bcc));
                 }
             }
 
@@ -398,9 +394,9 @@ namespace Welsalor.Helpers
         /// <summary>
         /// A null model address throws here, so callers check before passing one in.
         /// </summary>
-        private static MailboxAddress GetMailboxAddress(WelsalorEmailAddress msgFromAddress)
+        private static MailboxAddress GetMailboxAddress(WelsalorEmailAddress address)
         {
-            return new MailboxAddress(msgFromAddress.Name, msgFromAddress.Email);
+            return new MailboxAddress(address.Name, address.Email);
         }
     }
 
