@@ -172,12 +172,9 @@ namespace Welsalor.Models
                 string nameValue = "";
                 if (values.Length > 0)
                 {
-                    if (values.Length > 0)
-                    {
-                        // Any literal "%7C" in the text is also turned into '|', so a value that
-                        // really contained "%7C" does not round-trip unchanged.
-                        emailValue = values[0].Replace(altPipe, pipe);
-                    }
+                    // Any literal "%7C" in the text is also turned into '|', so a value that
+                    // really contained "%7C" does not round-trip unchanged.
+                    emailValue = values[0].Replace(altPipe, pipe);
                     if (values.Length > 1)
                     {
                         // Parts after the second pipe are ignored, and an entry without a pipe
@@ -214,10 +211,7 @@ namespace Welsalor.Models
                 string nameValue = "";
                 if (values.Length > 0)
                 {
-                    if (values.Length > 0)
-                    {
-                        emailValue = values[0].Replace(altPipe, pipe);
-                    }
+                    emailValue = values[0].Replace(altPipe, pipe);
                     if (values.Length > 1)
                     {
                         nameValue = values[1].Replace(altPipe, pipe);
@@ -649,7 +643,7 @@ namespace Welsalor.Models
             // Any failure, including a null message, gives null instead of an exception.
             try
             {
-                WelsalorEmailMessageHeader header = new WelsalorEmailMessageHeader()
+                return new WelsalorEmailMessageHeader()
                 {
                     FromAddress = WelsalorEmailAddress.CreateFromMailAddress(message.From),
                     SenderAddress = WelsalorEmailAddress.CreateFromMailAddress(message.Sender),
@@ -658,7 +652,6 @@ namespace Welsalor.Models
                     BccAddresses = WelsalorEmailAddress.CreateFromMailAddresses(message.Bcc),
                     ReplyToAddresses = WelsalorEmailAddress.CreateFromMailAddresses(message.ReplyToList)
                 };
-                return header;
             }
             catch
             {
@@ -769,7 +762,7 @@ namespace Welsalor.Models
             // Any failure, including a null message, gives null instead of an exception.
             try
             {
-                WelsalorEmailMessage graphMsg = new WelsalorEmailMessage()
+                return new WelsalorEmailMessage()
                 {
                     ExternalId = "",
                     Body = message.Body ?? "",
@@ -789,7 +782,6 @@ namespace Welsalor.Models
                     IsDraft = null,
                     Attachments = WelsalorEmailMessageAttachment.CreateFromMailMessage(message.Attachments)
                 };
-                return graphMsg;
             }
             catch
             {
@@ -921,17 +913,17 @@ namespace Welsalor.Models
         /// <returns></returns>
         public static List<WelsalorEmailMessageAttachment> CreateFromMailMessage(System.Net.Mail.AttachmentCollection attachments)
         {
-            List<WelsalorEmailMessageAttachment> messages = new List<WelsalorEmailMessageAttachment>();
+            List<WelsalorEmailMessageAttachment> messageAttachments = new List<WelsalorEmailMessageAttachment>();
             // A null or empty collection gives an empty list, never null.
             if (attachments == null || attachments.Count == 0)
             {
-                return messages;
+                return messageAttachments;
             }
             foreach (var attachment in attachments)
             {
                 if(attachment != null)
                 {
-                    var graphAtt = new WelsalorEmailMessageAttachment
+                    var messageAttachment = new WelsalorEmailMessageAttachment
                     {
                         Name = attachment.Name ?? "",
                         ContentType = attachment.ContentType?.ToString() ?? "",
@@ -945,7 +937,7 @@ namespace Welsalor.Models
                     {
                         // Length throws on streams that cannot seek; the size then stays 0 and is
                         // set from the copied bytes below.
-                        graphAtt.Size = attachment.ContentStream?.Length ?? 0;
+                        messageAttachment.Size = attachment.ContentStream?.Length ?? 0;
                     }
                     catch (Exception) { }
                     try
@@ -961,21 +953,21 @@ namespace Welsalor.Models
                                 long start = sourceStream.CanSeek ? sourceStream.Position : 0;
                                 sourceStream.CopyTo(ms);
                                 if (sourceStream.CanSeek) sourceStream.Position = start;
-                                graphAtt.ContentBytes = ms.ToArray();
+                                messageAttachment.ContentBytes = ms.ToArray();
                             }
                         }
                     }
                     catch (Exception) { }
 
-                    if (graphAtt.Size == 0 && graphAtt.ContentBytes != null)
+                    if (messageAttachment.Size == 0 && messageAttachment.ContentBytes != null)
                     {
-                        graphAtt.Size = graphAtt.ContentBytes.Length;
+                        messageAttachment.Size = messageAttachment.ContentBytes.Length;
                     }
 
-                    messages.Add(graphAtt);
+                    messageAttachments.Add(messageAttachment);
                 }
             }
-            return messages;
+            return messageAttachments;
         }
     }
 
