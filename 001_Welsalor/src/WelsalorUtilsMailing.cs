@@ -55,11 +55,11 @@ namespace Welsalor.Helpers
                 try
                 {
 
-                    var dcjs = new DataContractJsonSerializer(typeof(T));
+                    var serializer = new DataContractJsonSerializer(typeof(T));
 
-                    using (var dataStram = data.ToStream())
+                    using (var dataStream = data.ToStream())
                     {
-                        retObj = (T)dcjs.ReadObject(dataStram);
+                        retObj = (T)serializer.ReadObject(dataStream);
                     }
                 }
                 catch (Exception e)
