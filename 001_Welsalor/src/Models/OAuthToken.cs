@@ -203,9 +203,7 @@ namespace Welsalor.Models
 			// only once the refresh window has started.
 			if ( this.MayBeUsed() )
 			{
-				DateTime utcNow = DateTime.UtcNow;
-				DateTime? refreshWindowStartUtc = this.RefreshWindowStartUtc;
-				result = refreshWindowStartUtc != null && utcNow >= refreshWindowStartUtc.GetValueOrDefault();
+				result = DateTime.UtcNow >= this.RefreshWindowStartUtc;
 			}
 			else
 			{
@@ -221,9 +219,7 @@ namespace Welsalor.Models
 			// expired.
 			if ( ( this.AccessToken != null || this.IdToken != null ) && this.ExpiresInSeconds != null )
 			{
-				DateTime utcNow = DateTime.UtcNow;
-				DateTime? expiryWindowStartUtc = this.ExpiryWindowStartUtc;
-				return expiryWindowStartUtc != null && utcNow < expiryWindowStartUtc.GetValueOrDefault();
+				return DateTime.UtcNow < this.ExpiryWindowStartUtc;
 			}
 			return false;
 		}
