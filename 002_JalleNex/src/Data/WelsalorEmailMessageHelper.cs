@@ -16,7 +16,7 @@ public class WelsalorEmailMessageHelper
         {
             // Missing strings become "", so only the address fields and the dates can be null in
             // the result.
-            var msg = new WelsalorEmailMessage
+            return new WelsalorEmailMessage
             {
                 ExternalId = message.Id ?? "",
                 Body = message.Body?.Content ?? "",
@@ -35,7 +35,6 @@ public class WelsalorEmailMessageHelper
                 SentDateTimeUtc = message.SentDateTime?.UtcDateTime,
                 Attachments = ConvertAttachments(message.Attachments)
             };
-            return msg;
         }
         catch
         {
@@ -64,15 +63,14 @@ public class WelsalorEmailMessageHelper
                 continue;
             }
 
-            var att = new WelsalorEmailMessageAttachment
+            lst.Add(new WelsalorEmailMessageAttachment
             {
                 Name = attachment.Name ?? "",
                 ContentType = attachment.ContentType,
                 ExternalId = attachment.Id ?? "",
                 Size = attachment.Size ?? 0,
                 IsInline = attachment.IsInline ?? false
-            };
-            lst.Add(att);
+            });
         }
         return lst;
     }
@@ -110,13 +108,11 @@ public class WelsalorEmailMessageHelper
             return null;
         }
         
-        var result = new WelsalorEmailAddress
+        return new WelsalorEmailAddress
         {
             Name = recipient.EmailAddress?.Name ?? "",
             Email = recipient.EmailAddress?.Address ?? ""
         };
-
-        return result;
     }
     
     /// <summary>
