@@ -188,8 +188,6 @@ namespace JalleNex.WpfComponents
             var lines = TboAddresses.Text.Split('\n');
             foreach (var line in lines)
             {
-                line.Trim();
-
                 var parts = line.Split('\t');
                 string email = parts[0].Trim();
                 string name = "";
